@@ -15,11 +15,13 @@ namespace HomeSeer
         {
             Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "HSPI_PRONTONIC.dll"));
             object plugin = assembly.CreateInstance("HSPI_PRONTONIC.HSPI");
-            foreach (string member in new string[] { "Name", "Capabilities", "InterfaceStatus", "SupportsHS2", "SupportsTriggerUI", "SupportsConfigDevice2" })
+            Console.WriteLine("Name(): " + Call(plugin, "Name"));
+            object capabilities = Call(plugin, "Capabilities");
+            Console.WriteLine("Capabilities(): " + capabilities + " (" + Enum.ToObject(assembly.GetType("HSPI_PRONTONIC.DeviceCapabilities"), capabilities) + ")");
+            foreach (string member in new string[] { "InterfaceStatus", "SupportsHS2", "SupportsTriggerUI", "SupportsConfigDevice2" })
             {
                 Console.WriteLine(member + "(): " + Call(plugin, member));
             }
-            Console.WriteLine("Capabilities: " + Enum.ToObject(assembly.GetType("HSPI_PRONTONIC.DeviceCapabilities"), Call(plugin, "Capabilities")));
             short accessLevel = (short)Call(plugin, "AccessLevel");
             Console.WriteLine("AccessLevel(): " + accessLevel);
             if (accessLevel != 0)
