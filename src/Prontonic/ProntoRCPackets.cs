@@ -317,7 +317,7 @@ public class PacketHello : Packet
 	{
 		base.ParsePacket(pr);
 		m_Unknown3 = pr.GetInt();
-		m_ProjectName = pr.GetString();
+		m_ProjectName = pr.GetUnicodeString();
 	}
 	public override string Print() 
 	{
@@ -566,6 +566,18 @@ public class PacketRAW
 			m_Offset++;
 		}
 		m_Offset++;
+		return sb.ToString();
+	}
+	// Two bytes a character, low byte first, ended by a zero character
+	public string GetUnicodeString() 
+	{
+		System.Text.StringBuilder sb = new System.Text.StringBuilder();
+		while(m_Offset + 1 < m_Data.Length && (m_Data[m_Offset] != 0 || m_Data[m_Offset + 1] != 0)) 
+		{
+			sb.Append((char)(m_Data[m_Offset] | (m_Data[m_Offset + 1] << 8)));
+			m_Offset += 2;
+		}
+		m_Offset += 2;
 		return sb.ToString();
 	}
 	public void Set(byte v) 
