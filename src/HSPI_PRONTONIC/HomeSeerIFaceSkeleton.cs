@@ -227,8 +227,7 @@ namespace HSPI_PRONTONIC
             {
                 return "Bad trigger string passed to TriggerUIFormat";
             }
-            string[] st;
-            st = trig.Split((char)(2));
+            string[] st = trig.Split((char)2);
             if (st.Length < 3)
             {
                 return "Bad trigger string passed to TriggerUIFormat.";
@@ -253,8 +252,7 @@ namespace HSPI_PRONTONIC
             {
                 return "Invalid trigger string passed to ValidateTriggerUI";
             }
-            string[] st;
-            st = trig.Split((char)(2));
+            string[] st = trig.Split((char)2);
             if(st.Length < 2) {
                 return "Invalid trigger string passed to ValidateTriggerUI.";
             }
