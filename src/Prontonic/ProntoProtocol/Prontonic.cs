@@ -73,7 +73,7 @@ namespace Prontonic.ProntoProtocol
 						if(!SkipPacket) 
 						{
 							LastPackets[NextPacket] = p.RequestNr;
-							NextPacket = ++NextPacket % LastPackets.Length;
+							NextPacket = (NextPacket + 1) % LastPackets.Length;
 							if(HowManyUniqueIds < LastPackets.Length) HowManyUniqueIds++;
 						}
 					}
